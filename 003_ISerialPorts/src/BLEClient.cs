@@ -3,6 +3,7 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Runtime.InteropServices.WindowsRuntime;
+using System.Threading.Tasks;
 using System.Windows;
 using Windows.Devices.Bluetooth;
 using Windows.Devices.Bluetooth.Advertisement;
@@ -187,6 +188,56 @@ namespace ISerialPorts
                 // The advertisement is kept so its contents stay available after the client is
                 // built.
                 this.Address = ad.Address;
+            }
+
+            /// <summary>
+            /// Connect to the device and open a BLEStream over its supported service
+            /// </summary>
+            /// <returns>ConnectionResponse's Result == true if the stream is open</returns>
+            public override async Task<ConnectionResponse> Open()
+            {
+                if (connecting)
+                    return new ConnectionResponse(false, "BLE connection already in progress");
+
+                connecting = true;
+                try
+                {
+                    // Address 0 means the device is identified by DevInfo.
+                    BluetoothLEDevice device = (Address == 0) ? await BluetoothLEDevice.FromIdAsync(DevInfo.Id)
+                        : await BluetoothLEDevice.FromBluetoothAddressAsync(Address);
+                    if (device == null)
+                        return new ConnectionResponse(false, "BLE device not found");
+
+                    BLEStream bleStream = new BLEStream(device);
+                    if (!await bleStream.Open())
+                    {
+                        bleStream.Dispose();
+                        return new ConnectionResponse(false, "BLE device offers no supported service");
+                    }
+
+                    stream = bleStream;
+                    OnConnectionChanged(new ConnectionResponse(true, "BLE Connected"));
+                    readStream();
+                    return new ConnectionResponse(true, "BLE Connected");
+                }
+                catch (Exception e)
+                {
+                    sendMessage(e.Message);
+                    return new ConnectionResponse(false, (e.HResult == E_DEVICE_NOT_AVAILABLE) ? "BLE device not available" : e.Message);
+                }
+                finally
+                {
+                    connecting = false;
+                }
+            }
+
+            /// <summary>
+            /// BLEStream queues and sends the data itself, so the write does not wait for the
+            /// pending read.
+            /// </summary>
+            public override void Write(byte[] data)
+            {
+                stream?.Write(data, 0, data.Length);
             }
 
             protected void sendMessage(string msg)

@@ -11,7 +11,6 @@ using Windows.Devices.Bluetooth;
 using Windows.Devices.Bluetooth.Advertisement;
 using Windows.Devices.Bluetooth.GenericAttributeProfile;
 using Windows.Storage.Streams;
-using static Communal.Easy;
 
 namespace ISerialPorts
 {
@@ -171,6 +170,29 @@ namespace ISerialPorts
             }
 
             return false;
+        }
+
+        private void BleDevice_ConnectionStatusChanged(BluetoothLEDevice sender, object args)
+        {
+            // A dropped link ends Read, so ISerial reports the connection closed from the remote side.
+            if (sender.ConnectionStatus == BluetoothConnectionStatus.Disconnected)
+            {
+                connected = false;
+            }
+        }
+
+        /// <summary>
+        /// Close ends Read and releases the device.
+        /// </summary>
+        protected override void Dispose(bool disposing)
+        {
+            connected = false;
+            if (disposing && BLEDevice != null)
+            {
+                BLEDevice.ConnectionStatusChanged -= BleDevice_ConnectionStatusChanged;
+                BLEDevice.Dispose();
+            }
+            base.Dispose(disposing);
         }
 
         private void ReadCharacteristic_ValueChanged(GattCharacteristic sender, GattValueChangedEventArgs args)

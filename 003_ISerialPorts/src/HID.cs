@@ -150,8 +150,8 @@ namespace ISerialPorts
 
                 if (stream != null)
                 {
-                    stream.ReadTimeout = Timeout.Infinite; //We want an infinite waiting time for read operations.
-                    stream.WriteTimeout = Timeout.Infinite; //Disable write timeout as well for completeness.
+                    stream.ReadTimeout = System.Threading.Timeout.Infinite; //We want an infinite waiting time for read operations.
+                    stream.WriteTimeout = System.Threading.Timeout.Infinite; //Disable write timeout as well for completeness.
 
                     OnConnectionChanged(new ConnectionResponse(true, "HID Device Open"));
                     // Reading starts only once the stream is open and the timeouts are set.

@@ -394,14 +394,4 @@ namespace ISerialPorts
             get => buffer.Count;
         }
     }
-
-    /// <summary>
-    /// Packet read mode for the serial port
-    /// </summary>
-    public enum RxMode
-    {
-        Synchronous,
-        NewLine,
-        Timeout
-    }
 }

@@ -35,9 +35,8 @@ namespace GFiwLib
         // For products and Software version compatibility
         public int GetGravity()
         {
-            // Example: 2.3.45 gives 2345. Minor above 9 or Build above 99 overlaps the next digit,
-            // so 1.10.0 equals 2.0.0.
-            return Major * 1000 + Minor * 100 + Build;
+            // Example: 2.3.45 gives 2003045; minor and build each have room for three digits.
+            return Major * 1000000 + Minor * 1000 + Build;
         }
 
         public long FlashStart()
@@ -130,18 +129,18 @@ namespace GFiwLib
             {
                 IntelHexStreamReader ihsr = new IntelHexStreamReader(path);
 
-                // The old payload is replaced before reading, so a read failure leaves a partial
-                // list.
-                Payload = new List<byte[]>();
+                // Read into a new list, so a read failure leaves the old payload unchanged.
+                List<byte[]> payload = new List<byte[]>();
                 do
                 {
                     IntelHexRecord ihr = ihsr.ReadHexRecord();
                     // Every record is kept, the end-of-file record included, because the loop
                     // tests Eof after adding.
-                    Payload.Add(ihr.Bytes.ToArray());
+                    payload.Add(ihr.Bytes.ToArray());
 
                 }
                 while (!ihsr.State.Eof);
+                Payload = payload;
 
                 return (true, "Intel Hex Load OK");
             }

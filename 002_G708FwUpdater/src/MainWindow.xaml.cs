@@ -219,9 +219,8 @@ namespace G708FwUpdater
                     }
                     else
                     {
-                        // Splits the whole response, echo included, not just the reply line. The
-                        // CPU name is taken as the third '_'-separated field.
-                        string[] cpu = data.Split('_');
+                        // The CPU name is taken as the third '_'-separated field of the reply line.
+                        string[] cpu = result.Split('_');
                         if(cpu.Length > 2)
                         {
                             this.cpuBox.Text = cpu[2];
@@ -270,9 +269,9 @@ namespace G708FwUpdater
                         this.maj = int.TryParse(num[0], out this.maj) ? this.maj : 0;
                         this.min = int.TryParse(num[1], out this.min) ? this.min : 0;
                         this.build = int.TryParse(num[2], out this.build) ? this.build : 0;
-                        // Weights the parts into one comparable number, so 2.3.15 gives 2000 + 300
-                        // + 15 = 2315. A minor or build of 10 or more spills into the next digit.
-                        this.gravity = this.maj * 1000 + this.min * 100 + this.build;
+                        // Weights the parts into one comparable number as GFirmware.GetGravity does,
+                        // so 2.3.15 gives 2000000 + 3000 + 15 = 2003015.
+                        this.gravity = this.maj * 1000000 + this.min * 1000 + this.build;
                         this.writeLogLine(String.Format("Firmware version: {0}.{1}.{2} ({3})", this.maj, this.min, this.build, this.gravity));
                         this.fwBox.Text = String.Format("{0}.{1}.{2}", this.maj, this.min, this.build);
                     }
@@ -283,7 +282,7 @@ namespace G708FwUpdater
                 }
                 else
                 {
-                    this.writeLogLine("Version string part 3: " + parts[4] + " expected: rev");
+                    this.writeLogLine("Version string part 3: " + parts[3] + " expected: rev");
                 }
             }
             else if(parts.Length > 2)
@@ -292,7 +291,7 @@ namespace G708FwUpdater
                 this.maj = 3;
                 this.min = 0;
                 this.build = 0;
-                this.gravity = this.maj * 1000 + this.min * 100 + this.build;
+                this.gravity = this.maj * 1000000 + this.min * 1000 + this.build;
                 this.fwBox.Text = String.Format("{0}.{1}.{2}", this.maj, this.min, this.build);
                 this.productBox.Text = "SOUL";
                 this.hwBox.Text = "REVH";
@@ -376,7 +375,6 @@ namespace G708FwUpdater
         {
             this.writeLog("Trying to load: " + Path.GetFileName(fname) + "... ");
             // Replaced before loading, so a failed load leaves no earlier file's data in firmware.
-            // The f_ boxes, however, keep the previous text.
             this.firmware = new GFirmware();
             (bool, string) ans = this.firmware.Load(fname);
             if (ans.Item1)
@@ -387,6 +385,14 @@ namespace G708FwUpdater
                 this.f_productBox.Text = firmware.Product.ToString();
                 this.f_hwBox.Text = firmware.Revision;
 
+            }
+            else
+            {
+                this.fileBox.Text = "N/A";
+                this.f_cpuBox.Text = "N/A";
+                this.f_fwBox.Text = "N/A";
+                this.f_productBox.Text = "N/A";
+                this.f_hwBox.Text = "N/A";
             }
             // Re-evaluated even after a failed load, so the button follows the new firmware state.
             this.evaluateButtonsState();
@@ -444,12 +450,6 @@ namespace G708FwUpdater
                 Thread.Sleep(750);
             }
             while (retries-- > 0);
-            // The loop allows up to six TestDFU attempts. A success is kept only while retries is
-            // still at least 1 here, so a success on the very last attempt is reset to false.
-            if (retries < 1)
-            {
-                dfuok = false;
-            }
             if (dfuok)
             {
                 this.writeLogLine("Flashing new firmware");

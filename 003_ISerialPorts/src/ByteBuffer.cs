@@ -343,7 +343,6 @@ namespace ISerialPorts
             try
             {
                 bool val = Convert.ToBoolean(this[location]);
-                ptr++;
                 return val;
             }
             catch
@@ -377,7 +376,7 @@ namespace ISerialPorts
         }
 
         /// <summary>
-        /// Packs a Byte Buffer into a stream marked with the encrypted preamble.
+        /// Packs a Byte Buffer into a stream encrypted with XTEA.
         /// </summary>
         /// <param name="key">16 character "Key" used to create the XTEA object</param>
         public void Pack(string key)
@@ -396,16 +395,17 @@ namespace ISerialPorts
         }
 
         /// <summary>
-        /// Packs a Byte Buffer into a stream; the preamble marks whether an XTEA object was given.
+        /// Packs a Byte Buffer into a stream, encrypted when an XTEA object is given; the preamble
+        /// marks which.
         /// </summary>
         /// <param name="enc">A fully initialized XTEA object.</param>
         public void Pack(XTEA enc)
         {
-            // CRC is taken over the raw payload before it is framed.
-            UInt32 crc = CRC.CRC32_Ethernet(this.ToArray(), 0xFFFFFFFF);
+            // The payload is encrypted first, so the CRC covers what Unpack checks before it decrypts.
+            byte[] buff = (enc == null) ? base.ToArray() : enc.Encrypt(base.ToArray());
+            UInt32 crc = CRC.CRC32_Ethernet(buff, 0xFFFFFFFF);
 
             // turn it into a b64 string before sending
-            byte[] buff = base.ToArray();
             this.Clear();
 
             // Add crc and contents

@@ -243,7 +243,9 @@ namespace ISerialPorts
 
             var enc = Encoding.ASCII;
             var res = enc.GetString(buffer.TakeRange(0, end_index));
-            
+            // remove the newline character
+            buffer.RemoveAt(0);
+
             return (true, res);
         }
 

@@ -13,7 +13,6 @@ namespace Windows.Devices.Enumeration
 
     public sealed class DeviceInformationUpdate
     {
-        public string Id { get; internal set; }
         public IReadOnlyDictionary<string, object> Properties { get; internal set; } = new Dictionary<string, object>();
     }
 

@@ -67,13 +67,11 @@ namespace Windows.Devices.Bluetooth.GenericAttributeProfile
 
     public sealed class GattCharacteristicsResult
     {
-        internal GattCharacteristicsResult(GattCommunicationStatus status, IReadOnlyList<GattCharacteristic> characteristics)
+        internal GattCharacteristicsResult(IReadOnlyList<GattCharacteristic> characteristics)
         {
-            Status = status;
             Characteristics = characteristics;
         }
 
-        public GattCommunicationStatus Status { get; }
         public IReadOnlyList<GattCharacteristic> Characteristics { get; }
     }
 
@@ -97,7 +95,7 @@ namespace Windows.Devices.Bluetooth.GenericAttributeProfile
 
         public Task<GattCharacteristicsResult> GetCharacteristicsAsync()
         {
-            return Task.Run(() => new GattCharacteristicsResult(GattCommunicationStatus.Success, new List<GattCharacteristic> { write, read }));
+            return Task.Run(() => new GattCharacteristicsResult(new List<GattCharacteristic> { write, read }));
         }
     }
 

@@ -12,7 +12,6 @@ namespace Windows.Storage.Streams
 {
     public interface IBuffer
     {
-        uint Capacity { get; }
         uint Length { get; }
     }
 
@@ -25,7 +24,6 @@ namespace Windows.Storage.Streams
             this.data = data;
         }
 
-        public uint Capacity => (uint)data.Length;
         public uint Length => (uint)data.Length;
     }
 

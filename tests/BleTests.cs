@@ -1,5 +1,8 @@
+using System.IO;
 using System.Linq;
+using System.Text;
 using System.Threading;
+using System.Threading.Tasks;
 using ISerialPorts;
 using Windows.Devices.Bluetooth;
 using Windows.Devices.Enumeration;
@@ -23,6 +26,7 @@ namespace Tests
             Assert.True(BLE.Scanner.Scan());
             BLE.Scanner.Stop();
             Assert.True(SpinWait.SpinUntil(() => !BLE.Scanner.Scanning, 1000));
+
         }
 
         [Fact]
@@ -37,6 +41,17 @@ namespace Tests
 
             string command = string.Concat(Enumerable.Range(0, 10).Select(i => "line" + i + ";"));
             Assert.Equal(command, client.ReadPacket(command, 200).Result.ToString());
+
+            // Blocks written back to back leave whole and in order.
+            string[] lines = Enumerable.Range(0, 4).Select(i => new string((char)('a' + i), 50)).ToArray();
+            foreach (string line in lines)
+            {
+                client.Write(line + "\r");
+            }
+            foreach (string line in lines)
+            {
+                Assert.Equal((true, line), client.ReadLine(2000));
+            }
 
             client.Close();
             Assert.EndsWith("closed locally", Recorder.Next(events.Connections).Message);
@@ -64,6 +79,21 @@ namespace Tests
             {
                 StandInRadio.SetInRange(loopback, true);
             }
+        }
+
+        [Fact]
+        public void StreamCopiesToAnotherStream()
+        {
+            BLEStream stream = new BLEStream(BluetoothLEDevice.FromBluetoothAddressAsync(loopback).Result);
+            Assert.True(stream.Open().Result);
+            stream.Write(Encoding.ASCII.GetBytes("ping"), 0, 4);
+            Assert.True(SpinWait.SpinUntil(() => stream.Length == 4, 2000));
+            MemoryStream copy = new MemoryStream();
+            Task copying = Task.Run(() => stream.CopyTo(copy));
+            Assert.True(SpinWait.SpinUntil(() => stream.Length == 0 || copying.IsCompleted, 2000));
+            stream.Dispose();
+            copying.Wait();
+            Assert.Equal("ping", Encoding.ASCII.GetString(copy.ToArray()));
         }
 
         [Fact]

@@ -45,11 +45,19 @@ namespace Tests
 
             HID hid = new StreamHid(hidSide.GetStream());
             byte[] data = Enumerable.Range(0, 130).Select(i => (byte)i).ToArray();
-            hid.Write(data);
-            byte[] reports = new byte[139];
-            d.ReadExactly(reports, 0, reports.Length);
-            Assert.Equal(new byte[] { 1, 0, 62 }.Concat(data.Take(62)).Concat(new byte[] { 1, 0, 62 }).Concat(data.Skip(62).Take(62))
-                .Concat(new byte[] { 1, 0, 6 }).Concat(data.Skip(124)), reports);
+            // Writes made back to back go out whole and in order.
+            byte[][] blocks = Enumerable.Range(0, 4).Select(k => data.Select(b => (byte)(b + k)).ToArray()).ToArray();
+            foreach (byte[] block in blocks)
+            {
+                hid.Write(block);
+            }
+            foreach (byte[] block in blocks)
+            {
+                byte[] reports = new byte[139];
+                d.ReadExactly(reports, 0, reports.Length);
+                Assert.Equal(new byte[] { 1, 0, 62 }.Concat(block.Take(62)).Concat(new byte[] { 1, 0, 62 }).Concat(block.Skip(62).Take(62))
+                    .Concat(new byte[] { 1, 0, 6 }).Concat(block.Skip(124)), reports);
+            }
 
             Task answer = Task.Run(() =>
             {

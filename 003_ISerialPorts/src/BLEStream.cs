@@ -231,6 +231,11 @@ namespace ISerialPorts
         protected ConcurrentQueue<byte[]> txQueue = new ConcurrentQueue<byte[]>();
 
         /// <summary>
+        /// True while a send task runs; read and set under the txQueue lock.
+        /// </summary>
+        private bool sending = false;
+
+        /// <summary>
         /// The MTU starts at the 20-byte default until Open finds the write characteristic.
         /// </summary>
         public int MTU { get; protected set; } = safeMtu;
@@ -268,17 +273,35 @@ namespace ISerialPorts
 
                     // WriteWithoutResponse is used, so the loop only waits for the local write
                     // call and gets no acknowledgement from the device.
-                    var result = await writeCharacteristic.WriteValueAsync(writer.DetachBuffer(), GattWriteOption.WriteWithoutResponse);
+                    try
+                    {
+                        var result = await writeCharacteristic.WriteValueAsync(writer.DetachBuffer(), GattWriteOption.WriteWithoutResponse);
+                    }
+                    catch
+                    {
+                        // A failed write ends the send and drops what was queued behind it, so the
+                        // next Write starts a new send.
+                        lock (txQueue)
+                        {
+                            txQueue.Clear();
+                            sending = false;
+                        }
+                        throw;
+                    }
 
                     // When the current block is sent, the same task takes the next queued block,
-                    // so blocks leave in the order Write received them.
-                    if (txBuff.Count == 0 && txQueue.Count > 0)
+                    // so blocks leave in the order Write received them; with none left it ends.
+                    lock (txQueue)
                     {
-                        if (txQueue.TryDequeue(out byte[] n))
+                        if (txBuff.Count == 0 && txQueue.Count > 0)
                         {
-                            txBuff = new ByteBuffer(n);
+                            if (txQueue.TryDequeue(out byte[] n))
+                            {
+                                txBuff = new ByteBuffer(n);
+                            }
+                            n = null;
                         }
-                        n = null;
+                        sending = txBuff.Count > 0;
                     }
 
                     packet = null;
@@ -287,15 +310,19 @@ namespace ISerialPorts
                 while (txBuff.Count > 0);
             }
 
-            // A new send task starts only when nothing is queued; otherwise the data waits for the
+            // A new send task starts only when none is running; otherwise the data waits for the
             // running loop to dequeue it.
-            if (txQueue.Count == 0)
+            lock (txQueue)
             {
-                var o = Task.Run(tx);
-            }
-            else
-            {
-                txQueue.Enqueue(data);
+                if (!sending)
+                {
+                    sending = true;
+                    var o = Task.Run(tx);
+                }
+                else
+                {
+                    txQueue.Enqueue(data);
+                }
             }
         }
 
@@ -344,7 +371,7 @@ namespace ISerialPorts
         public override long Position { get => throw new NotImplementedException(); set => throw new NotImplementedException(); }
         public override void Flush() => throw new NotImplementedException();
         public override bool CanRead => true;
-        public override bool CanSeek => throw new NotImplementedException();
+        public override bool CanSeek => false;
         public override bool CanWrite => true;
         public override long Seek(long offset, SeekOrigin origin) => throw new NotImplementedException();
         public override void SetLength(long value) => throw new NotImplementedException();

@@ -53,6 +53,11 @@ namespace ISerialPorts
         protected ConcurrentQueue<byte[]> txQueue = new ConcurrentQueue<byte[]>();
 
         /// <summary>
+        /// True while a send task runs; read and set under the txQueue lock.
+        /// </summary>
+        protected bool sending = false;
+
+        /// <summary>
         /// Payload bytes per report; with the 3-byte header each report is 65 bytes.
         /// </summary>
         readonly int reportSize = 62;
@@ -167,43 +172,65 @@ namespace ISerialPorts
 
         public override void Write(byte[] data)
         {
-            // An empty queue starts a new send task; otherwise data is queued for the running task
-            // to pick up.
-            if (txQueue.Count == 0)
+            // With no send task running a new one starts; otherwise data is queued for the running
+            // task to pick up.
+            lock (txQueue)
             {
-                Task.Run(async () =>
+                if (!sending)
                 {
-                    ByteBuffer txBuffer = new ByteBuffer(data);
-                    do
+                    sending = true;
+                    Task.Run(async () =>
                     {
-                        // HID Devices have a limited set of Report Sizes, of which 62 bytes is the largest
-                        // that the device supports.  Larger payloads would cause the device to return an
-                        // error, so we need to split them up.
-                        var txbytes = txBuffer.GetRange(0, (txBuffer.Count < reportSize) ? txBuffer.Count : reportSize);
-                        // Each pass removes one report's worth. Example: 130 bytes go out as 62,
-                        // 62 and 6.
-                        txBuffer.RemoveRange(0, txbytes.Count);
-
-                        // Header is 0x01, 0x00 and the payload length of this report.
-                        txbytes.InsertRange(0, new byte[] { 0x01, 0x00, (byte)txbytes.Count });
-
-                        await stream?.WriteAsync(txbytes.ToArray(), 0, txbytes.Count);
-
-                        // Queued data is taken only after the current buffer is fully sent, so
-                        // messages keep their order.
-                        if (txBuffer.Count == 0 && txQueue.Count > 0)
+                        ByteBuffer txBuffer = new ByteBuffer(data);
+                        do
                         {
-                            if (txQueue.TryDequeue(out byte[] tmp))
+                            // HID Devices have a limited set of Report Sizes, of which 62 bytes is the largest
+                            // that the device supports.  Larger payloads would cause the device to return an
+                            // error, so we need to split them up.
+                            var txbytes = txBuffer.GetRange(0, (txBuffer.Count < reportSize) ? txBuffer.Count : reportSize);
+                            // Each pass removes one report's worth. Example: 130 bytes go out as 62,
+                            // 62 and 6.
+                            txBuffer.RemoveRange(0, txbytes.Count);
+
+                            // Header is 0x01, 0x00 and the payload length of this report.
+                            txbytes.InsertRange(0, new byte[] { 0x01, 0x00, (byte)txbytes.Count });
+
+                            try
                             {
-                                txBuffer = new ByteBuffer(tmp);
+                                await stream?.WriteAsync(txbytes.ToArray(), 0, txbytes.Count);
                             }
-                        }
-                    } while (txBuffer.Count > 0);
-                });
-            }
-            else
-            {
-                txQueue.Enqueue(data);
+                            catch
+                            {
+                                // A failed report ends the send and drops what was queued behind it,
+                                // so a Write after the device is opened again starts a new send.
+                                lock (txQueue)
+                                {
+                                    txQueue.Clear();
+                                    sending = false;
+                                }
+                                throw;
+                            }
+
+                            // Queued data is taken only after the current buffer is fully sent, so
+                            // messages keep their order; with none left the task ends.
+                            lock (txQueue)
+                            {
+                                if (txBuffer.Count == 0 && txQueue.Count > 0)
+                                {
+                                    if (txQueue.TryDequeue(out byte[] tmp))
+                                    {
+                                        txBuffer = new ByteBuffer(tmp);
+                                    }
+                                }
+                                sending = txBuffer.Count > 0;
+                            }
+                        } while (txBuffer.Count > 0);
+                    });
+                }
+                else
+                {
+                    txQueue.Enqueue(data);
+                }
             }
 
         }

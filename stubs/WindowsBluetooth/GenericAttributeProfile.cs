@@ -141,12 +141,13 @@ namespace Windows.Devices.Bluetooth.GenericAttributeProfile
 
         /// <summary>
         /// A value longer than the session's MTU (MaxPduSize less the 3-byte ATT header) is
-        /// refused, as a peripheral would.
+        /// refused, as a peripheral would. Each write takes a connection interval on the air.
         /// </summary>
         public Task<GattCommunicationStatus> WriteValueAsync(IBuffer value, GattWriteOption writeOption)
         {
-            return Task.Run(() =>
+            return Task.Run(async () =>
             {
+                await Task.Delay(2);
                 if (Service.Device.ConnectionStatus != BluetoothConnectionStatus.Connected)
                     return GattCommunicationStatus.Unreachable;
                 if (value.Length > Service.Session.MaxPduSize - 3)

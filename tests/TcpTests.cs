@@ -27,9 +27,12 @@ namespace Tests
             listener.Stop();
         }
 
-        private (TCP.Client, Recorder) open(RxMode mode)
+        private (TCP.Client, Recorder) open(RxMode mode, bool uiContext = true)
         {
-            UiContext.Install();
+            if (uiContext)
+                UiContext.Install();
+            else
+                SynchronizationContext.SetSynchronizationContext(null);
             TCP.Client port = new TCP.Client("127.0.0.1", ((IPEndPoint)listener.LocalEndpoint).Port) { Mode = mode };
             Recorder events = new Recorder(port);
             ConnectionResponse r = port.Open().Result;
@@ -75,12 +78,27 @@ namespace Tests
         public void TimeoutModeRaisesOneEventAfterTheQuietPeriod()
         {
             (TCP.Client port, Recorder events) = open(RxMode.Timeout);
-            port.Timeout = 150;
+            port.Timeout = 300;
             send("ab");
             Thread.Sleep(20);
             send("cd");
             Assert.Equal("abcd", Recorder.Next(events.Data));
             Assert.False(events.Data.TryTake(out string extra, 400), "extra: [" + extra + "]");
+
+            // A gap longer than the quiet period ends the packet, however the watcher's checks fall.
+            send("ef");
+            Thread.Sleep(500);
+            send("gh");
+            Assert.Equal("ef", Recorder.Next(events.Data));
+            Assert.Equal("gh", Recorder.Next(events.Data));
+        }
+
+        [Fact]
+        public void EventsAreRaisedOnAThreadWithNoContext()
+        {
+            (TCP.Client port, Recorder events) = open(RxMode.Timeout, false);
+            send("ab");
+            Assert.Equal("ab", Recorder.Next(events.Data));
         }
 
         [Fact]

@@ -66,7 +66,10 @@ namespace ISerialPorts
         /// </summary>
         public void Stop()
         {
-            sw.Reset();
+            lock (sw_lock)
+            {
+                sw.Reset();
+            }
         }
 
         /// <summary>
@@ -82,13 +85,13 @@ namespace ISerialPorts
                 bool sw_isrunning = false;
                 do
                 {
+                    // wait until the last reading would reach the timeout, then check a fresh one
+                    System.Threading.Thread.Sleep((int)(Timeout - watch_elapsed));
                     lock (sw_lock)
                     {
                         watch_elapsed = sw.ElapsedMilliseconds;
                         sw_isrunning = sw.IsRunning;
                     }
-                    // wait one timeout period before checking again
-                    System.Threading.Thread.Sleep(Timeout);
                 } while (watch_elapsed < Timeout && sw_isrunning);
                 lock (sw_lock)
                 {
@@ -109,7 +112,11 @@ namespace ISerialPorts
         /// <param name="args">Event Arguments</param>
         protected void OnTimeout(EventArgs args)
         {
-            originalContext?.Post(s => TimeoutEvent?.Invoke(this, args), null);
+            // With no context to post to, as on a console program's thread, it is raised here.
+            if (originalContext == null)
+                TimeoutEvent?.Invoke(this, args);
+            else
+                originalContext.Post(s => TimeoutEvent?.Invoke(this, args), null);
         }
 
         #endregion

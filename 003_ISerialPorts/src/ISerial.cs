@@ -27,7 +27,11 @@ namespace ISerialPorts
         /// <param name="args"></param>
         protected void OnConnectionChanged(ConnectionResponse args)
         {
-            originalContext?.Post((s) => ConnectionChanged?.Invoke(this, args), null);
+            // With no context to post to, as on a console program's thread, it is raised here.
+            if (originalContext == null)
+                ConnectionChanged?.Invoke(this, args);
+            else
+                originalContext.Post((s) => ConnectionChanged?.Invoke(this, args), null);
         }
 
         public delegate void DataEvent(ISerial sender, ByteBuffer buf);
@@ -42,7 +46,10 @@ namespace ISerialPorts
         /// </summary>
         protected void OnDataReceived(ByteBuffer buf)
         {
-            originalContext?.Post((s) => DataReceived?.Invoke(this, buf), null);
+            if (originalContext == null)
+                DataReceived?.Invoke(this, buf);
+            else
+                originalContext.Post((s) => DataReceived?.Invoke(this, buf), null);
         }
 
         #endregion events
@@ -190,8 +197,8 @@ namespace ISerialPorts
                 });
                 // then grab all the data received
                 var ret = new ByteBuffer(buffer.ToArray());
-                // clear the buffer
-                buffer.Clear();
+                // remove what was copied; bytes that arrived meanwhile stay for the next read
+                buffer.TakeRange(0, ret.Count);
                 return ret;
             }
             return new ByteBuffer();
@@ -384,7 +391,8 @@ namespace ISerialPorts
         {
             var ret = buffer.ToArray();
 
-            buffer.Clear();
+            // Only what was copied is removed; bytes that arrived meanwhile wait for the next packet.
+            buffer.TakeRange(0, ret.Length);
             OnDataReceived(new ByteBuffer(ret));
         }
         #endregion

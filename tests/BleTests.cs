@@ -27,6 +27,22 @@ namespace Tests
             BLE.Scanner.Stop();
             Assert.True(SpinWait.SpinUntil(() => !BLE.Scanner.Scanning, 1000));
 
+            // A watcher that aborts at once, with the radio off, still ends the scan.
+            StandInRadio.IsOn = false;
+            try
+            {
+                BLE.Scanner.Scan();
+                Assert.True(SpinWait.SpinUntil(() => !BLE.Scanner.Scanning, 1000));
+            }
+            finally
+            {
+                StandInRadio.IsOn = true;
+            }
+
+            // A console program's thread has no context to post to.
+            SynchronizationContext.SetSynchronizationContext(null);
+            Assert.True(BLE.Scanner.Scan(300));
+            Assert.True(SpinWait.SpinUntil(() => BLE.Scanner.Advertisements.ToArray().Any(a => a.Address == loopback), 5000));
         }
 
         [Fact]

@@ -222,22 +222,23 @@ namespace ISerialPorts
                     // this scan.
                     Advertisements.Clear();
                     // Captured here so watcher callbacks can post list changes back to the
-                    // caller's thread; with no context, received advertisements are never added.
+                    // caller's thread; with no context, the watcher's thread changes the list.
                     oContext = SynchronizationContext.Current;
                     watcher = new Windows.Devices.Bluetooth.Advertisement.BluetoothLEAdvertisementWatcher();
                     // Active mode asks for scan responses, which often carry the local name.
                     watcher.ScanningMode = Windows.Devices.Bluetooth.Advertisement.BluetoothLEScanningMode.Active;
                     watcher.Received += Watcher_Received;
                     watcher.Stopped += Watcher_Stopped;
-                    watcher.Start();
 
                     // Stops the watcher after 5000 ms; Watcher_Stopped then clears Scanning.
                     timer = new System.Timers.Timer(5000);
                     timer.Elapsed += Timer_Elapsed;
                     timer.Start();
-                    // Set only after the watcher and timer have started, so a failed Start leaves
-                    // Scanning false.
+                    // Set before the watcher starts: one that cannot scan, as with the radio off,
+                    // raises Stopped at once on another thread, which needs the timer and must
+                    // clear Scanning after this.
                     Scanning = true;
+                    watcher.Start();
                     return true;
                 }
                 else return false;
@@ -258,7 +259,6 @@ namespace ISerialPorts
                     watcher.ScanningMode = Windows.Devices.Bluetooth.Advertisement.BluetoothLEScanningMode.Active;
                     watcher.Received += Watcher_Received;
                     watcher.Stopped += Watcher_Stopped;
-                    watcher.Start();
 
                     // scanPeriod is in milliseconds and must be positive for the timer to accept
                     // it.
@@ -266,6 +266,7 @@ namespace ISerialPorts
                     timer.Elapsed += Timer_Elapsed;
                     timer.Start();
                     Scanning = true;
+                    watcher.Start();
                     return true;
                 }
                 else return false;
@@ -325,9 +326,9 @@ namespace ISerialPorts
                 }
                 else
                 {
-                    // The collection is changed only through the captured context, so a UI-bound
-                    // list is updated on its own thread.
-                    oContext?.Post(s =>
+                    // The collection is changed through the captured context, so a UI-bound list
+                    // is updated on its own thread; with none it is changed here.
+                    SendOrPostCallback add = s =>
                     {
                         if (!Advertisements.Contains(newAd))
                         {
@@ -347,7 +348,11 @@ namespace ISerialPorts
                             }
                             Debug.WriteLine("Repeated entry");
                         }
-                    }, null);
+                    };
+                    if (oContext == null)
+                        add(null);
+                    else
+                        oContext.Post(add, null);
                     Debug.WriteLine(newAd);
                 }
             }

@@ -1,5 +1,6 @@
 // Stand-in for Windows.Devices.Bluetooth.Advertisement (only on Windows): the watcher reports each
-// peripheral of StandInRadio in range through Received, from another thread as the real one does.
+// peripheral of StandInRadio in range through Received, from another thread as the real one does;
+// with StandInRadio.IsOn false it aborts at once, raising Stopped.
 using System.Threading.Tasks;
 using Windows.Foundation;
 
@@ -56,6 +57,12 @@ namespace Windows.Devices.Bluetooth.Advertisement
 
         public void Start()
         {
+            if (!StandInRadio.IsOn)
+            {
+                // Stopped comes from another thread, here before Start returns, as it may on Windows.
+                Task.Run(() => Stopped?.Invoke(this, new BluetoothLEAdvertisementWatcherStoppedEventArgs())).Wait();
+                return;
+            }
             started = true;
             Task.Run(() =>
             {

@@ -12,6 +12,11 @@ namespace Windows.Devices.Bluetooth
     {
         public const ulong LoopbackAddress = 0x00A0C0FFEE01;
 
+        /// <summary>
+        /// With the radio off an advertisement watcher aborts as soon as it starts.
+        /// </summary>
+        public static bool IsOn { get; set; } = true;
+
         public class Peripheral
         {
             public ulong Address { get; set; }

@@ -81,6 +81,18 @@ namespace Tests
         }
     }
 
+    public class ThreadSafeBufferTests
+    {
+        [Fact]
+        public void TakeRangeTakesFromItsStart()
+        {
+            ThreadSafeBuffer b = new ThreadSafeBuffer();
+            b.AddRange(new byte[] { 1, 2, 3, 4, 5 });
+            Assert.Equal(new byte[] { 3, 4 }, b.TakeRange(2, 2));
+            Assert.Equal(new byte[] { 1, 2, 5 }, b.ToArray());
+        }
+    }
+
     public class CrcTests
     {
         private static readonly byte[] check = Encoding.ASCII.GetBytes("123456789");
@@ -104,6 +116,13 @@ namespace Tests
             Assert.Equal(16, cipher.Length);
             Assert.NotEqual(plain.Concat(new byte[3]), cipher);
             Assert.Equal(plain.Concat(new byte[3]), x.Decrypt(cipher));
+        }
+
+        [Fact]
+        public void AKeyThatIsNotSixteenLongIsRefused()
+        {
+            Assert.Throws<System.ArgumentException>(() => new XTEA("0123456789"));
+            Assert.Throws<System.ArgumentException>(() => new XTEA("0123456789abcdef").importKey(new byte[8]));
         }
     }
 }

@@ -42,8 +42,8 @@ namespace ISerialPorts
             int c = (start + count < base.Count ? count : base.Count - start);
             for (int i = 0; i < c; i++)
             {
-                found.Add(base[0]);
-                base.RemoveAt(0);
+                found.Add(base[start]);
+                base.RemoveAt(start);
             }
             return found.ToArray();
         }

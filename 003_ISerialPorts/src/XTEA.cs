@@ -33,6 +33,7 @@ namespace ISerialPorts
             catch (ArgumentOutOfRangeException)
             {
                 //key length error
+                throw new ArgumentException("XTEA Key needs to be 16 bytes long exactly");
             }
         }
 
@@ -56,6 +57,7 @@ namespace ISerialPorts
             catch (ArgumentOutOfRangeException)
             {
                 //key length error
+                throw new ArgumentException("XTEA Key needs to be 16 bytes long exactly");
             }
         }
 

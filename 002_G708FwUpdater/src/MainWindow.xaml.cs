@@ -447,7 +447,7 @@ namespace G708FwUpdater
                     break;
                 }
                 this.writeLogLine("Waiting for USB re-enumeration");
-                Thread.Sleep(750);
+                await Task.Delay(750);
             }
             while (retries-- > 0);
             if (dfuok)
@@ -526,6 +526,7 @@ namespace G708FwUpdater
                 {
                     System.Windows.MessageBox.Show(deviceName + "\rupdate failed");
                 }
+                flash.Dispose();
             }, null);
 
         }
@@ -549,7 +550,7 @@ namespace G708FwUpdater
             {
                 // Stays 255 if the process never reports, which counts as failure.
                 int result = 255;
-                Process dfu = new Process();
+                using Process dfu = new Process();
                 string flasher = Path.Combine(this.workingDir, "bin", "STM32_Programmer_CLI.exe");
                 dfu.StartInfo.FileName = flasher;
                 // Connecting alone is the probe: exit code 0 means the programmer reached a device

@@ -34,11 +34,10 @@ namespace ISerialPorts
                 IPAddress ipaddress;
                 if (IPAddress.TryParse(IP, out ipaddress))
                 {
+                    // create the client object
+                    TcpClient tcpClient = new TcpClient();
                     try
                     {
-                        // create the client object
-                        TcpClient tcpClient = new TcpClient();
-
                         // connect to the remote endpoint
                         await tcpClient.ConnectAsync(ipaddress, Port);
 
@@ -53,6 +52,8 @@ namespace ISerialPorts
                     }
                     catch (Exception e)
                     {
+                        // a failed connect releases the socket
+                        tcpClient.Dispose();
                         Console.WriteLine(e.Message);
                         return new ConnectionResponse(false, e.Message);
                     }

@@ -134,7 +134,7 @@ namespace ISerialPorts
                 {                    
                     // Only the text after the first '-' is read as the address; anything after a
                     // second '-' is ignored.
-                    String[] arr = id.ToString().Split(new Char[] { '-' });
+                    String[] arr = id.Split(new Char[] { '-' });
 
                     UInt64 tmp = 0x00000000;
                     // With no '-' in the id, or text that is not valid hex, Address stays 0.

@@ -317,7 +317,6 @@ namespace ISerialPorts
             /// <param name="args">Advertisement Event Arguments</param>
             private static void Watcher_Received(BluetoothLEAdvertisementWatcher sender, BluetoothLEAdvertisementReceivedEventArgs args)
             {
-                BluetoothLEAdvertisement incomingAd = args.Advertisement;
                 Advertisement newAd = new Advertisement(args.BluetoothAddress, args.Advertisement, args.AdvertisementType);
 
                 // Called when scan is only looking for connectable devices (The majority will be the point here)

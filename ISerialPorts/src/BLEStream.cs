@@ -131,9 +131,8 @@ namespace ISerialPorts
                                         // client configuration descriptor. The ValueChanged
                                         // handler is attached only after this succeeds.
                                         var res = await characteristic.WriteClientCharacteristicConfigurationDescriptorAsync(GattClientCharacteristicConfigurationDescriptorValue.Notify);
-                                        var result2 = res;
 
-                                        if (result2 == GattCommunicationStatus.Success)
+                                        if (res == GattCommunicationStatus.Success)
                                         {
                                             Console.WriteLine("Read characteristic at " + characteristic.Uuid.ToString());
                                             readCharacteristic.ValueChanged += ReadCharacteristic_ValueChanged;
@@ -317,7 +316,7 @@ namespace ISerialPorts
                 if (!sending)
                 {
                     sending = true;
-                    var o = Task.Run(tx);
+                    Task.Run(tx);
                 }
                 else
                 {

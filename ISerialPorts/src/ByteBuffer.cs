@@ -88,7 +88,7 @@ namespace ISerialPorts
             this.ptr = 0;
         }
 
-        public new void AddRange(byte[] src, int srcOffset, int count)
+        public void AddRange(byte[] src, int srcOffset, int count)
         {
             List<byte> Temp = new List<byte>(src);
             base.AddRange(Temp.GetRange(srcOffset, count));
@@ -490,7 +490,7 @@ namespace ISerialPorts
                 // Convert the data in the buffer from b64 to binary
                 UInt32 crcin = this.GetUInt32(0);
                 this.RemoveRange(0, 4);
-                UInt32 crc = (UInt32)CRC.CRC32_Ethernet(this.ToArray(), 0xFFFFFFFF);
+                UInt32 crc = CRC.CRC32_Ethernet(this.ToArray(), 0xFFFFFFFF);
                 if (crcin == crc)
                 {
                     if (p == '#')

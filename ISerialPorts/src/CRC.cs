@@ -6,7 +6,6 @@ namespace ISerialPorts
     {
         public static uint CRC32(byte[] data, uint poly, uint firstCRC)
         {
-            uint lpoly = poly;
             uint ret = firstCRC;
 
             for (int i = 0; i < data.Length; i++)
@@ -16,7 +15,7 @@ namespace ISerialPorts
                 {
                     if ((ret & 0x80000000) != 0)
                     {
-                        ret = (ret << 1) ^ lpoly;
+                        ret = (ret << 1) ^ poly;
                     }
                     else
                     {
@@ -36,14 +35,13 @@ namespace ISerialPorts
         public static UInt16 CRC16(byte[] data, UInt16 poly, UInt16 firstCRC)
         {
             UInt16 ret = firstCRC;
-            UInt16 lpoly = poly;
             for (int i = 0; i < data.Length; i++)
             {
                 ret ^= (UInt16)(data[i] << 8);
                 for (int bit = 0; bit < 8; bit++)
                 {
                     if ((ret & 0x8000) > 0)
-                        ret = (UInt16)((ret << 1) ^ lpoly);
+                        ret = (UInt16)((ret << 1) ^ poly);
                     else
                         ret <<= 1;
                 }

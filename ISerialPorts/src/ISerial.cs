@@ -248,8 +248,7 @@ namespace ISerialPorts
                 Thread.Sleep(1);
             }
 
-            var enc = Encoding.ASCII;
-            var res = enc.GetString(buffer.TakeRange(0, end_index));
+            var res = Encoding.ASCII.GetString(buffer.TakeRange(0, end_index));
             // remove the newline character
             buffer.RemoveAt(0);
 

@@ -43,13 +43,12 @@ namespace ISerialPorts
             {
                 if (newkey.Length == 16)
                 {
-                    byte[] bytes = newkey;
                     for (int i = 0; i < key.Length; i++)
                     {
-                        key[i] = (((uint)(bytes[i * 4]) << 24));
-                        key[i] += (((uint)(bytes[i * 4 + 1])) << 16);
-                        key[i] += (((uint)(bytes[i * 4 + 2])) << 8);
-                        key[i] += ((uint)(bytes[i * 4 + 3]));
+                        key[i] = (((uint)(newkey[i * 4]) << 24));
+                        key[i] += (((uint)(newkey[i * 4 + 1])) << 16);
+                        key[i] += (((uint)(newkey[i * 4 + 2])) << 8);
+                        key[i] += ((uint)(newkey[i * 4 + 3]));
                     }
                 }
                 else throw new ArgumentOutOfRangeException();

@@ -209,7 +209,7 @@ namespace G708FwUpdater
                 }
                 else if(command.Equals("AT+PID"))
                 {
-                    if(parts[1].Contains("UNKNOWN"))
+                    if(result.Contains("UNKNOWN"))
                     {
                         this.writeLogLine("AT+PID command not recognized");
                         this.writeLogLine("Assuming early Soul RevH L433");
@@ -229,7 +229,7 @@ namespace G708FwUpdater
                 }
                 else if(command.Equals("AT+DFU"))
                 {
-                    if(parts[1].Contains("DFU OK"))
+                    if(result.Contains("DFU OK"))
                     {
                         this.writeLogLine("DFU Command Invoked");
                     }
@@ -238,7 +238,7 @@ namespace G708FwUpdater
                         this.writeLogLine("Error invoking DFU");
                     }
                 }
-                else if(parts[1].Contains("UNKNOWN"))
+                else if(result.Contains("UNKNOWN"))
                 {
                     this.writeLogLine("UNKNOWN COMMAND");
                 }
@@ -264,11 +264,10 @@ namespace G708FwUpdater
                     string[] num = parts[4].Split('.');
                     if (num.Length > 2)
                     {
-                        // TryParse already writes 0 to the field on failure. The conditional keeps
-                        // it at 0, so a non-numeric part counts as 0.
-                        this.maj = int.TryParse(num[0], out this.maj) ? this.maj : 0;
-                        this.min = int.TryParse(num[1], out this.min) ? this.min : 0;
-                        this.build = int.TryParse(num[2], out this.build) ? this.build : 0;
+                        // TryParse writes 0 to the field on failure, so a non-numeric part counts as 0.
+                        int.TryParse(num[0], out this.maj);
+                        int.TryParse(num[1], out this.min);
+                        int.TryParse(num[2], out this.build);
                         // Weights the parts into one comparable number as GFirmware.GetGravity does,
                         // so 2.3.15 gives 2000000 + 3000 + 15 = 2003015.
                         this.gravity = this.maj * 1000000 + this.min * 1000 + this.build;
@@ -438,7 +437,7 @@ namespace G708FwUpdater
             fwBox.Text = "N/A";
             // The reply is not checked. Success is judged by whether the programmer can reach the
             // bootloader afterwards.
-            var buffer = await port.ReadPacket("AT+DFU\r", 200);
+            await port.ReadPacket("AT+DFU\r", 200);
             do
             {
                 dfuok = await this.TestDFU();

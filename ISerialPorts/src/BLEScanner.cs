@@ -182,7 +182,7 @@ namespace ISerialPorts
             /// </summary>
             protected static SynchronizationContext oContext = null;
             /// <summary>
-            /// Property that states whether or not Discovery is in progress.  Prevents spinning up multiple Disocovery objects
+            /// When true, advertisements from devices that are not connectable are left out of the list.
             /// </summary>
             public static bool ShowConnectableOnly { get; set; }
             /// <summary>

@@ -106,7 +106,7 @@ namespace ISerialPorts
         }
 
         /// <summary>
-        /// Interface open for HID Devices does not connect to a device until the Watch is called
+        /// Open the device that DevInfo describes and start reading its reports
         /// </summary>
         /// <returns>True if device was opened.</returns>
         public override async Task<ConnectionResponse> Open()

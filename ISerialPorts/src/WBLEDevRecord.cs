@@ -4,9 +4,9 @@ namespace ISerialPorts
 {
     public class WBLEDevRecord
     {
-        public WBLEDevRecord(string name, Guid deviceId, Guid writeId, Guid readId)
+        public WBLEDevRecord(string name, Guid serviceId, Guid writeId, Guid readId)
         {
-            Service = deviceId;
+            Service = serviceId;
             Write = writeId;
             Read = readId;
             Name = name;

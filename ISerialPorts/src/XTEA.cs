@@ -131,36 +131,36 @@ namespace ISerialPorts
         private void encryptBlock(ref uint vx, ref uint vy, uint[] key)
         {
 
-            uint x0 = vx;
-            uint y1 = vy;
+            uint v0 = vx;
+            uint v1 = vy;
             uint sum = 0;
             uint delta = 0x9E3779B9;
 
             for (int i = 0; i < rounds /*64 cycles*/; i++)
             {
-                x0 += (((y1 << 4) ^ (y1 >> 5)) + y1) ^ (sum + key[sum & 3]);
+                v0 += (((v1 << 4) ^ (v1 >> 5)) + v1) ^ (sum + key[sum & 3]);
                 sum += delta;
-                y1 += (((x0 << 4) ^ (x0 >> 5)) + x0) ^ (sum + key[(sum >> 11) & 3]);
+                v1 += (((v0 << 4) ^ (v0 >> 5)) + v0) ^ (sum + key[(sum >> 11) & 3]);
             }
-            vx = x0;
-            vy = y1;
+            vx = v0;
+            vy = v1;
         }
 
         private void decryptBlock(ref uint vx, ref uint vy, uint[] key)
         {
-            uint x0 = vx;
-            uint y1 = vy;
+            uint v0 = vx;
+            uint v1 = vy;
             uint delta = 0x9E3779B9;
             uint sum = delta * rounds;
 
             for (uint i = 0; i < rounds; i++)
             {
-                y1 -= (((x0 << 4) ^ (x0 >> 5)) + x0) ^ (sum + key[(sum >> 11) & 3]);
+                v1 -= (((v0 << 4) ^ (v0 >> 5)) + v0) ^ (sum + key[(sum >> 11) & 3]);
                 sum -= delta;
-                x0 -= (((y1 << 4) ^ (y1 >> 5)) + y1) ^ (sum + key[sum & 3]);
+                v0 -= (((v1 << 4) ^ (v1 >> 5)) + v1) ^ (sum + key[sum & 3]);
             }
-            vx = x0;
-            vy = y1;
+            vx = v0;
+            vy = v1;
         }
     }
 }
